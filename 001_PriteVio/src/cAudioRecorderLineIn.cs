@@ -270,14 +270,14 @@ namespace PriteVio
                     {
                         MediaFoundationEncoder writer = null;
                         if (this.Format == Format.AAC)
-                            writer = MediaFoundationEncoder.CreateAACEncoder(convertedSource.WaveFormat, this.FileName, this.Bitrate); //new 
+                            writer = MediaFoundationEncoder.CreateAACEncoder(convertedSource.WaveFormat, this.FileName, this.Bitrate * 1000); //new 
                         else if (this.Format == Format.MP3)
-                            writer = MediaFoundationEncoder.CreateMP3Encoder(convertedSource.WaveFormat, this.FileName, this.Bitrate); //new 
+                            writer = MediaFoundationEncoder.CreateMP3Encoder(convertedSource.WaveFormat, this.FileName, this.Bitrate * 1000); //new 
                         else if (this.Format == Format.MP2)
-                            writer = MP2Extended.CreateMP2Encoder(convertedSource.WaveFormat, this.FileName, this.Bitrate); //new
+                            writer = MP2Extended.CreateMP2Encoder(convertedSource.WaveFormat, this.FileName, this.Bitrate * 1000); //new
                         else if (this.Format == Format.WMA) // MediaFoundation
-                            writer = MediaFoundationEncoder.CreateWMAEncoder(convertedSource.WaveFormat, this.FileName, this.Bitrate); //new 
-                        else writer = MediaFoundationEncoder.CreateMP3Encoder(convertedSource.WaveFormat, this.FileName, this.Bitrate); //new 
+                            writer = MediaFoundationEncoder.CreateWMAEncoder(convertedSource.WaveFormat, this.FileName, this.Bitrate * 1000); //new 
+                        else writer = MediaFoundationEncoder.CreateMP3Encoder(convertedSource.WaveFormat, this.FileName, this.Bitrate * 1000); //new 
                                                                                                                                        // streaming 
 
                         using (writer)

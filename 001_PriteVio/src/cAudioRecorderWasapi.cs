@@ -281,18 +281,18 @@ namespace PriteVio
                   {
                      MediaFoundationEncoder writer;
                      if (this.Format == Format.AAC)
-                        writer = MediaFoundationEncoder.CreateAACEncoder(convertedSource.WaveFormat, FileName, this.Bitrate);
+                        writer = MediaFoundationEncoder.CreateAACEncoder(convertedSource.WaveFormat, FileName, this.Bitrate * 1000);
                      else
                      if (this.Format == Format.MP3)
-                        writer = MediaFoundationEncoder.CreateMP3Encoder(convertedSource.WaveFormat, FileName, this.Bitrate);
+                        writer = MediaFoundationEncoder.CreateMP3Encoder(convertedSource.WaveFormat, FileName, this.Bitrate * 1000);
                      else
                      if (this.Format == Format.MP2)
-                        writer = MP2Extended.CreateMP2Encoder(convertedSource.WaveFormat, FileName, this.Bitrate);
+                        writer = MP2Extended.CreateMP2Encoder(convertedSource.WaveFormat, FileName, this.Bitrate * 1000);
                      else
                      if (this.Format == Format.WMA)
-                        writer = MediaFoundationEncoder.CreateWMAEncoder(convertedSource.WaveFormat, FileName, this.Bitrate);
+                        writer = MediaFoundationEncoder.CreateWMAEncoder(convertedSource.WaveFormat, FileName, this.Bitrate * 1000);
                      else
-                        writer = MediaFoundationEncoder.CreateMP3Encoder(convertedSource.WaveFormat, FileName, this.Bitrate);
+                        writer = MediaFoundationEncoder.CreateMP3Encoder(convertedSource.WaveFormat, FileName, this.Bitrate * 1000);
 
                      using (writer)
                      {

@@ -1,0 +1,58 @@
+using System;
+using System.ComponentModel;
+using System.Linq;
+using Xunit;
+
+namespace PriteVio.Tests
+{
+    public class OptionsTests
+    {
+        private readonly AudioRecorder _recorder = new AudioRecorder { MessageArgs = new MessageArgs() };
+
+        [Fact]
+        public void OptionListsGiveTheDescriptionTexts()
+        {
+            Assert.Equal(new[] { "AAC", "ACM (WAV)", "APE", "MP2", "MP3", "OGG", "WAV (PCM)", "WMA" }, _recorder.GetFormats());
+            Assert.Equal(new[] { "WasapiLoopbackCapture", "WasapiCapture", "LineIn" }, _recorder.GetModes());
+            Assert.Equal(new[] { "192 kbit/s" }, _recorder.GetBitrates());
+            Assert.Equal(new[] { "44100 Hz" }, _recorder.GetSamplerates());
+            Assert.Equal(new[] { "16 bit" }, _recorder.GetBits());
+            Assert.Equal(new[] { "Mono", "Stereo" }, _recorder.GetChannels());
+        }
+
+        [Fact]
+        public void EnumValuesByNameAndText()
+        {
+            Assert.Equal(Format.MP3, _recorder.GetEnumValue<Format>("mp3"));
+            Assert.Equal(Format.AAC, _recorder.GetEnumValue<Format>("flac"));
+            Assert.Equal(Format.AAC, _recorder.GetEnumValue<Format>(""));
+            Assert.Equal("WAV (PCM)", _recorder.GetEnumValue(Format.WAV));
+        }
+
+        [Fact]
+        public void PropertyConvertersShowTheTexts()
+        {
+            TypeConverter format = TypeDescriptor.GetProperties(_recorder)["Format"].Converter;
+            Assert.Equal("ACM (WAV)", format.ConvertToString(Format.ACM));
+            Assert.Equal(Format.ACM, format.ConvertFromString("ACM (WAV)"));
+
+            using (var devices = new Devices())
+            {
+                devices.AddInput("Microphone", 0.1, t => false);
+                devices.AddInput("Speakers", 0.1, t => false);
+                PropertyDescriptor source = TypeDescriptor.GetProperties(_recorder)["AudioSource"];
+                Assert.Equal(new[] { "Microphone", "Speakers" }, source.Converter.GetStandardValues().Cast<string>());
+            }
+        }
+
+        [Fact]
+        public void SizeSuffixRules()
+        {
+            Assert.Equal("0.0 bytes", _recorder.SizeSuffix(0));
+            Assert.Equal("512.0 bytes", _recorder.SizeSuffix(512));
+            Assert.Equal("1.5 MB", _recorder.SizeSuffix(1572864));
+            Assert.Equal("-1.5 MB", _recorder.SizeSuffix(-1572864, 3));
+            Assert.Throws<ArgumentOutOfRangeException>(() => _recorder.SizeSuffix(10, -1));
+        }
+    }
+}
