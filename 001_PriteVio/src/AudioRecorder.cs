@@ -500,6 +500,12 @@ namespace PriteVio
 
         }
 
+        /// <summary>An error of the recorder's worker, such as a file that can't be written.</summary>
+        private void onRecordError(object sender, MessageArgs e)
+        {
+            RaiseError(new Exception(e.String));
+        }
+
         /// <summary>
         /// Updates the display strings before raising RecordProgress, so handlers can read
         /// TotalTimeIn and TotalSizeIn as well as the event values.
@@ -583,6 +589,7 @@ namespace PriteVio
                 _audiorecoder.RecordDone += onRecordDone;
                 _audiorecoder.RecordStart += onRecordStart;
                 _audiorecoder.RecordProgress += onRecordProgress;              
+                _audiorecoder.RecordError += onRecordError;
 
                 tmrRecord = new Timer();
                 // One tick per second; _rec_seconds counts ticks, so elapsed time has a one-second
@@ -625,6 +632,7 @@ namespace PriteVio
                 _audiorecoder.RecordDone -= onRecordDone;
                 _audiorecoder.RecordStart -= onRecordStart;
                 _audiorecoder.RecordProgress -= onRecordProgress;
+                _audiorecoder.RecordError -= onRecordError;
                 tmrRecord.Tick -= tmrRecord_Tick;
 
                 tmrRecord = null;

@@ -157,6 +157,7 @@ namespace PriteVio
         event EventHandler RecordDone;
         event EventHandler RecordStart;
         event OnRecordProgressEventHandler RecordProgress;
+        event OnRecordErrorEventHandler RecordError;
 
         void Start();
         void Stop();

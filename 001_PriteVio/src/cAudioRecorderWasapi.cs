@@ -444,6 +444,8 @@ namespace PriteVio
       private void backgroundWorker_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
       {
          System.Threading.Thread.Sleep(100);
+         if (e.Error != null && this.RecordError != null)
+            this.RecordError(this, this.MessageArgs = new MessageArgs { String = e.Error.Message, Number = e.Error.HResult });
          if (this.RecordDone != null)
             this.RecordDone(this, EventArgs.Empty);
          return;

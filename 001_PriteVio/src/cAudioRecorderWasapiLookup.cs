@@ -539,6 +539,8 @@ namespace PriteVio
         private void backgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             System.Threading.Thread.Sleep(100);
+            if (e.Error != null)
+                RecordError?.Invoke(this, this.MessageArgs = new MessageArgs { String = e.Error.Message, Number = e.Error.HResult });
             RecordDone?.Invoke(this, EventArgs.Empty);
         }
         #endregion worker

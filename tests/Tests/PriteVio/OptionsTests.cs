@@ -7,7 +7,7 @@ namespace PriteVio.Tests
 {
     public class OptionsTests
     {
-        private readonly AudioRecorder _recorder = new AudioRecorder { MessageArgs = new MessageArgs() };
+        private readonly AudioRecorder _recorder = Ui.Invoke(() => new AudioRecorder { MessageArgs = new MessageArgs() });
 
         [Fact]
         public void OptionListsGiveTheDescriptionTexts()
@@ -38,8 +38,8 @@ namespace PriteVio.Tests
 
             using (var devices = new Devices())
             {
-                devices.AddInput("Microphone", 0.1, t => false);
-                devices.AddInput("Speakers", 0.1, t => false);
+                devices.AddInput("Microphone", Devices.Tone(0.1, t => false));
+                devices.AddInput("Speakers", Devices.Tone(0.1, t => false));
                 PropertyDescriptor source = TypeDescriptor.GetProperties(_recorder)["AudioSource"];
                 Assert.Equal(new[] { "Microphone", "Speakers" }, source.Converter.GetStandardValues().Cast<string>());
             }

@@ -1,0 +1,109 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using NAudio.Wave;
+using Xunit;
+using static PriteVio.Tests.Loop;
+
+namespace PriteVio.Tests
+{
+    public class RecordingTests : IDisposable
+    {
+        private readonly Devices _devices = new Devices();
+        private readonly List<string> _events = new List<string>();
+        private readonly AudioRecorder _recorder;
+
+        public RecordingTests()
+        {
+            _recorder = Ui.Invoke(() => new AudioRecorder { MessageArgs = new MessageArgs(), FileName = _devices.File("out.rec") });
+            _recorder.RecordStart += (s, e) => _events.Add("start");
+            _recorder.RecordProgress += (s, e) => _events.Add("progress " + _recorder.TotalTimeIn);
+            _recorder.RecordError += (s, e) => _events.Add("error " + e.String);
+            _recorder.RecordDone += (s, e) => _events.Add("done");
+        }
+
+        public void Dispose() { _devices.Dispose(); }
+
+        private static short[] ReadWav(string file, out WaveFormat format)
+        {
+            using (var reader = new WaveFileReader(file))
+            {
+                format = reader.WaveFormat;
+                var bytes = new byte[reader.Length];
+                reader.Read(bytes, 0, bytes.Length);
+                var samples = new short[bytes.Length / 2];
+                Buffer.BlockCopy(bytes, 0, samples, 0, bytes.Length);
+                return samples;
+            }
+        }
+
+        [Fact]
+        public void WavRecordingHoldsTheInputsSamplesInMono()
+        {
+            short[] input = _devices.AddInput("Line", Devices.Noise(2));
+            _recorder.Mode = Mode.LineIn;
+            _recorder.Format = Format.WAV;
+            _recorder.Channels = Channels.channels1;
+            Record(_recorder, 10000, At(1300, _recorder.Stop));
+
+            WaveFormat format;
+            short[] recorded = ReadWav(_recorder.FileName, out format);
+            Assert.Equal(new[] { 44100, 16, 1 }, new[] { format.SampleRate, format.BitsPerSample, format.Channels });
+            Assert.InRange(recorded.Length, 30000, 60000);
+            int offset = Enumerable.Range(0, input.Length - 64).First(k => input.Skip(k).Take(64).SequenceEqual(recorded.Take(64)));
+            Assert.Equal(input.Skip(offset).Take(recorded.Length), recorded.Take(input.Length - offset));
+            Assert.Equal(new[] { "start", "progress 00:00:01", "done" }, _events.Distinct());
+        }
+
+        [Fact]
+        public void Mp3RecordingHasTheInputsLengthAndTheBitRate()
+        {
+            _devices.AddInput("Speakers", Devices.Tone(3, t => true));
+            _recorder.Format = Format.MP3;
+            Record(_recorder, 10000, At(2000, _recorder.Stop));
+
+            Assert.Equal("mp3", Probe.Entry(_recorder.FileName, "stream=codec_name"));
+            Assert.Equal("192000", Probe.Entry(_recorder.FileName, "stream=bit_rate"));
+            Assert.InRange(double.Parse(Probe.Entry(_recorder.FileName, "format=duration"), CultureInfo.InvariantCulture), 1.7, 2.3);
+        }
+
+        [Fact]
+        public void PauseDropsWhatIsPlayedWhilePaused()
+        {
+            _devices.AddInput("Microphone", Devices.Tone(4, t => true));
+            _recorder.Mode = Mode.WasapiCapture;
+            _recorder.Format = Format.WAV;
+            Record(_recorder, 10000, At(500, _recorder.Pause), At(1500, _recorder.UnPause), At(2500, _recorder.Stop));
+
+            WaveFormat format;
+            double seconds = ReadWav(_recorder.FileName, out format).Length / 2.0 / format.SampleRate;
+            Assert.InRange(seconds, 1.3, 1.7);
+        }
+
+        [Fact]
+        public void GetDevicesListsTheFolderInEachMode()
+        {
+            Assert.Empty(_recorder.GetDevices(Mode.LineIn));
+            _devices.AddInput("B-Speakers", Devices.Tone(0.1, t => false));
+            _devices.AddInput("A-Microphone", Devices.Tone(0.1, t => false));
+            foreach (Mode mode in Enum.GetValues(typeof(Mode)))
+                Assert.Equal(new[] { "A-Microphone", "B-Speakers" }, _recorder.GetDevices(mode));
+            Assert.Equal(0, _recorder.GetDeviceDefaultIndex(Mode.WasapiCapture));
+            Assert.Equal(-1, _recorder.GetDeviceDefaultIndex(Mode.LineIn));
+        }
+
+        [Fact]
+        public void AFileInAMissingFolderReachesRecordError()
+        {
+            _devices.AddInput("Speakers", Devices.Tone(1, t => true));
+            _recorder.Format = Format.WAV;
+            _recorder.FileName = Path.Combine(_devices.Folder, "missing", "out.wav");
+            Record(_recorder, 10000, At(500, _recorder.Stop));
+
+            Assert.Contains(_events, e => e.StartsWith("error ") && e.Contains("missing"));
+            Assert.Equal("done", _events.Last());
+        }
+    }
+}
