@@ -174,18 +174,17 @@ namespace PriteVio
                 // FillWithZeros is off so Read returns only captured data and never pads with
                 // silence.
                 SoundInSource soundInSource = new SoundInSource(soundIn) { FillWithZeros = false };
-                // SetupSampleSource assigns _source only when AudioVisualization is set, and the
-                // chain below reads _source, so recording needs a visualization target.
-                SetupSampleSource(soundInSource.ToSampleSource());
+                // The chain below reads the capture directly: _source and the spectrum belong to the
+                // visualization capture that RunVisualization sets up at the same time.
                 // Only WAV, ACM and APE get the configured bit depth. The other encoders take the
                 // default wave conversion.
                 if (this.Format == Format.WAV || this.Format == Format.ACM || this.Format == Format.APE)
-                    convertedSource = _source
+                    convertedSource = soundInSource
                         .ChangeSampleRate(_rate) // sample rate
                         .ToSampleSource()
                         .ToWaveSource(_bits); //bits
                 else
-                    convertedSource = _source
+                    convertedSource = soundInSource
                         .ChangeSampleRate(_rate) // sample rate
                         .ToSampleSource()
                         .ToWaveSource();
@@ -416,8 +415,10 @@ namespace PriteVio
                     // The cast truncates the average, so with the default StartOnNoiseVal of 1 the
                     // average must reach at least 2.0 to count as noise, since MeterIn must be
                     // greater than 1.
-                    MeterIn = (int)_lineSpectrum.MeterOutAverage;
-                    if (this.AudioMeter != null)
+                    // Without a visualization there is no spectrum, and so no level.
+                    if (_lineSpectrum != null)
+                        MeterIn = (int)_lineSpectrum.MeterOutAverage;
+                    if (this.AudioMeter != null && _lineSpectrum != null)
                     {
                         this.AudioMeter.Value = (int)_lineSpectrum.MeterOutAverage;
                         this.AudioMeter.Meter = _lineSpectrum.MeterOutAverage;

@@ -191,23 +191,22 @@ namespace PriteVio
                // With FillWithZeros off, Read returns 0 once the buffered capture data is used up,
                // which is what ends each drain loop in the DataAvailable handlers.
                var soundInSource = new SoundInSource(soundIn) { FillWithZeros = false };
-               // This must run before the conversion below, because it assigns the _source that
-               // the conversion reads.
-               this.SetupSampleSource(soundInSource.ToSampleSource());
+               // The conversion reads the capture directly: _source and the spectrum belong to the
+               // visualization capture that RunVisualization sets up at the same time.
 
                IWaveSource convertedSource;
                // Only these three formats get the chosen SourceBits. The other paths take the
                // library's default sample format.
                if ((this.Format == Format.WAV) || (this.Format == Format.ACM) || (this.Format == Format.APE))
                {
-                  convertedSource = _source
+                  convertedSource = soundInSource
                      .ChangeSampleRate(TmpSamplerate) // sample rate
                      .ToSampleSource()
                      .ToWaveSource(TmpBits);
                }
                else
                {
-                  convertedSource = _source
+                  convertedSource = soundInSource
                      .ChangeSampleRate(TmpSamplerate) // sample rate
                      .ToSampleSource()
                      .ToWaveSource();
