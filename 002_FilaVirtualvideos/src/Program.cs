@@ -1,0 +1,18 @@
+using System;
+using System.Windows.Forms;
+
+namespace FilaVirtual_videos
+{
+    internal static class Program
+    {
+        /// <summary>Opens the settings screen, and on exit saves the settings, as the VB application framework does.</summary>
+        [STAThread]
+        private static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new p_configurar3());
+            My.MySettings.Default.Save();
+        }
+    }
+}
