@@ -63,11 +63,18 @@ namespace FilaVirtual_videos
                     lblFuenteMensajes.Font = FontDialog1.Font;
             };
 
+            // Mono's Binding does not turn the bool of estado into a CheckState and back, as .NET's does.
+            Binding estado = EstadoCheckBox.DataBindings["CheckState"];
+            estado.Format += (s, e) => e.Value = e.Value is bool ? ((bool)e.Value ? CheckState.Checked : CheckState.Unchecked) : CheckState.Indeterminate;
+            estado.Parse += (s, e) => e.Value = (CheckState)e.Value == CheckState.Indeterminate ? (object)DBNull.Value : (CheckState)e.Value == CheckState.Checked;
+
             // The messages table: filled when the form opens, saved by "Guardar datos".
             Load += (s, e) => MensajesTableAdapter.Fill(Ds_config.mensajes);
             MensajesBindingNavigatorSaveItem.Click += (s, e) =>
             {
                 Validate();
+                // Mono does not implement Validate; this writes the field being edited to the row there too.
+                ValidateChildren();
                 MensajesBindingSource.EndEdit();
                 TableAdapterManager.UpdateAll(Ds_config);
             };
