@@ -57,6 +57,20 @@ namespace PriteVio.Tests
         }
     }
 
+    /// <summary>A recorder as a host program makes it, on the UI thread, recording from the test's own inputs.</summary>
+    public abstract class RecorderTest : IDisposable
+    {
+        protected readonly Devices _devices = new Devices();
+        protected readonly AudioRecorder _recorder;
+
+        protected RecorderTest(string fileName)
+        {
+            _recorder = Ui.Invoke(() => new AudioRecorder { MessageArgs = new MessageArgs(), FileName = _devices.File(fileName) });
+        }
+
+        public void Dispose() { _devices.Dispose(); }
+    }
+
     public static class Loop
     {
         /// <summary>

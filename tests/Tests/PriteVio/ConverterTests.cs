@@ -6,18 +6,12 @@ using static PriteVio.Tests.Loop;
 
 namespace PriteVio.Tests
 {
-    public class ConverterTests : IDisposable
+    public class ConverterTests : RecorderTest
     {
-        private readonly Devices _devices = new Devices();
-        private readonly AudioRecorder _recorder;
-
-        public ConverterTests()
+        public ConverterTests() : base("out.rec")
         {
             _devices.AddInput("Speakers", Devices.Tone(4, t => true));
-            _recorder = Ui.Invoke(() => new AudioRecorder { MessageArgs = new MessageArgs(), FileName = _devices.File("out.rec") });
         }
-
-        public void Dispose() { _devices.Dispose(); }
 
         [Fact]
         public void OggRecordingIsVorbisOfTheInputsLength()

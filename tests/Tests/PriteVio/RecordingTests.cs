@@ -9,22 +9,16 @@ using static PriteVio.Tests.Loop;
 
 namespace PriteVio.Tests
 {
-    public class RecordingTests : IDisposable
+    public class RecordingTests : RecorderTest
     {
-        private readonly Devices _devices = new Devices();
         private readonly List<string> _events = new List<string>();
-        private readonly AudioRecorder _recorder;
-
-        public RecordingTests()
+        public RecordingTests() : base("out.rec")
         {
-            _recorder = Ui.Invoke(() => new AudioRecorder { MessageArgs = new MessageArgs(), FileName = _devices.File("out.rec") });
             _recorder.RecordStart += (s, e) => _events.Add("start");
             _recorder.RecordProgress += (s, e) => _events.Add("progress " + _recorder.TotalTimeIn);
             _recorder.RecordError += (s, e) => _events.Add("error " + e.String);
             _recorder.RecordDone += (s, e) => _events.Add("done");
         }
-
-        public void Dispose() { _devices.Dispose(); }
 
         private static short[] ReadWav(string file, out WaveFormat format)
         {

@@ -7,17 +7,12 @@ using static PriteVio.Tests.Loop;
 
 namespace PriteVio.Tests
 {
-    public class VisualizationTests : IDisposable
+    public class VisualizationTests : RecorderTest
     {
-        private readonly Devices _devices = new Devices();
-        private readonly AudioRecorder _recorder;
-
-        public VisualizationTests()
+        public VisualizationTests() : base("out.wav")
         {
-            _recorder = Ui.Invoke(() => new AudioRecorder { MessageArgs = new MessageArgs(), FileName = _devices.File("out.wav"), Format = Format.WAV });
+            _recorder.Format = Format.WAV;
         }
-
-        public void Dispose() { _devices.Dispose(); }
 
         private float[] RecordedFrames()
         {
