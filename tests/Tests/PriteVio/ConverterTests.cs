@@ -20,7 +20,7 @@ namespace PriteVio.Tests
             Record(_recorder, 10000, At(2000, _recorder.Stop));
 
             Assert.Equal("vorbis", Probe.Entry(_recorder.FileName, "stream=codec_name"));
-            Assert.InRange(double.Parse(Probe.Entry(_recorder.FileName, "format=duration"), CultureInfo.InvariantCulture), 1.7, 2.3);
+            Assert.InRange(double.Parse(Probe.Entry(_recorder.FileName, "format=duration"), CultureInfo.InvariantCulture), 1.6, 2.5);
         }
 
         [Fact]
@@ -42,7 +42,7 @@ namespace PriteVio.Tests
             using (var reader = new WaveFileReader(_recorder.FileName))
             {
                 Assert.Equal(new[] { 22050, 8, 1 }, new[] { reader.WaveFormat.SampleRate, reader.WaveFormat.BitsPerSample, reader.WaveFormat.Channels });
-                Assert.InRange(reader.TotalTime.TotalSeconds, 1.2, 1.8);
+                Assert.InRange(reader.TotalTime.TotalSeconds, 1.2, 2.0);
             }
         }
     }

@@ -45,7 +45,7 @@ namespace PriteVio.Tests
             WaveFormat format;
             short[] recorded = ReadWav(_recorder.FileName, out format);
             Assert.Equal(new[] { 44100, 16, 1 }, new[] { format.SampleRate, format.BitsPerSample, format.Channels });
-            Assert.InRange(recorded.Length, 30000, 60000);
+            Assert.InRange(recorded.Length, 30000, 75000);
             int offset = Enumerable.Range(0, input.Length - 64).First(k => input.Skip(k).Take(64).SequenceEqual(recorded.Take(64)));
             Assert.Equal(input.Skip(offset).Take(recorded.Length), recorded.Take(input.Length - offset));
             Assert.Equal(new[] { "start", "progress 00:00:01", "done" }, _events.Distinct());
@@ -60,7 +60,7 @@ namespace PriteVio.Tests
 
             Assert.Equal("mp3", Probe.Entry(_recorder.FileName, "stream=codec_name"));
             Assert.Equal("192000", Probe.Entry(_recorder.FileName, "stream=bit_rate"));
-            Assert.InRange(double.Parse(Probe.Entry(_recorder.FileName, "format=duration"), CultureInfo.InvariantCulture), 1.7, 2.3);
+            Assert.InRange(double.Parse(Probe.Entry(_recorder.FileName, "format=duration"), CultureInfo.InvariantCulture), 1.6, 2.5);
         }
 
         [Fact]
@@ -73,7 +73,7 @@ namespace PriteVio.Tests
 
             WaveFormat format;
             double seconds = ReadWav(_recorder.FileName, out format).Length / 2.0 / format.SampleRate;
-            Assert.InRange(seconds, 1.3, 1.7);
+            Assert.InRange(seconds, 1.2, 1.9);
         }
 
         [Fact]

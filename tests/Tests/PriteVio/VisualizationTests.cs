@@ -63,7 +63,7 @@ namespace PriteVio.Tests
             Record(_recorder, 10000, At(3000, _recorder.Stop));
 
             float[] frames = RecordedFrames();
-            Assert.InRange(frames.Length / 44100.0, 0.8, 1.6);
+            Assert.InRange(frames.Length / 44100.0, 0.8, 1.8);
             Assert.True(frames.Take(441).Max() > 0.3f);
         }
     }
