@@ -38,6 +38,8 @@ namespace FilaVirtual_videos
         public p_configurar3()
         {
             InitializeComponent();
+            // Under Mono the grid's own new row adds blank rows to the table and ends "Agregar nuevo"; the navigator adds rows.
+            MensajesDataGridView.AllowUserToAddRows = false;
 
             // The dialogs the designer creates, each started by the button beside its field.
             btnCarpetaVideos.Click += (s, e) => ChooseFolder(carpetaVideos);

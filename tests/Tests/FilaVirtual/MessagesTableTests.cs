@@ -3,11 +3,13 @@ using System.Data;
 using System.Linq;
 using System.Windows.Forms;
 using FilaVirtual_videos;
+using FilaVirtual_videos.My;
+using MySql.Data.MySqlClient;
 using Xunit;
 
 namespace FilaVirtual.Tests
 {
-    /// <summary>The Mensajes tab against the MariaDB table that .ci/run creates.</summary>
+    /// <summary>The Mensajes tab against the MariaDB table that .ci/run creates, emptied first as on a new machine.</summary>
     public class MessagesTableTests : IDisposable
     {
         private readonly string _name = "test-" + Guid.NewGuid().ToString("N");
@@ -22,6 +24,16 @@ namespace FilaVirtual.Tests
             return Ui.Invoke(() => form.Ds_config.mensajes.Select("nombre = '" + name + "'").SingleOrDefault());
         }
 
+        private static object Sql(string sql)
+        {
+            using (var connection = new MySqlConnection(MySettings.Default.filavirtualConnectionString))
+            using (var command = new MySqlCommand(sql, connection))
+            {
+                connection.Open();
+                return command.ExecuteScalar();
+            }
+        }
+
         /// <summary>As a person types into a field: it has the focus.</summary>
         private static void Type(TextBox field, string text)
         {
@@ -32,6 +44,7 @@ namespace FilaVirtual.Tests
         [Fact]
         public void RowsAddedEditedAndDeletedAreSavedToTheDatabase()
         {
+            Sql("DELETE FROM mensajes");
             p_configurar3 form = SettingsScreenTests.Open();
             Ui.Invoke(() =>
             {
@@ -53,6 +66,11 @@ namespace FilaVirtual.Tests
             Ui.Invoke(() =>
             {
                 next.TabControl1.SelectedTab = next.Mensajes;
+                next.MensajesBindingNavigatorSaveItem.PerformClick();
+            });
+            Assert.Equal(1L, Sql("SELECT COUNT(*) FROM mensajes"));
+            Ui.Invoke(() =>
+            {
                 next.MensajesBindingSource.Position = next.MensajesBindingSource.Find("id", id);
                 Type(next.TextoTextBox, "Gracias");
                 next.MensajesBindingNavigatorSaveItem.PerformClick();
