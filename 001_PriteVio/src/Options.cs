@@ -13,13 +13,23 @@ namespace Options.Core
         WasapiLoopbackCapture
     }
 
-    /// <summary>Shows and reads the [Description] texts of an enum's members, as a PropertyGrid does.</summary>
+    /// <summary>
+    /// Shows and reads the [Description] texts of an enum's members, as a PropertyGrid does; a property of
+    /// another type (BitrateVal, an int) converts as that type's own converter does.
+    /// </summary>
     public class EnumDescriptionConverter : EnumConverter
     {
         public EnumDescriptionConverter(Type type) : base(type) { }
 
+        public override bool GetStandardValuesSupported(ITypeDescriptorContext context)
+        {
+            return EnumType.IsEnum && base.GetStandardValuesSupported(context);
+        }
+
         public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType)
         {
+            if (!EnumType.IsEnum)
+                return TypeDescriptor.GetConverter(EnumType).ConvertTo(context, culture, value, destinationType);
             if (destinationType == typeof(string) && value is Enum)
                 return EnumType.GetField(value.ToString())?.GetCustomAttribute<DescriptionAttribute>()?.Description ?? value.ToString();
             return base.ConvertTo(context, culture, value, destinationType);
@@ -28,7 +38,9 @@ namespace Options.Core
         public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
         {
             string text = value as string;
-            if (text != null && EnumType.IsEnum)
+            if (!EnumType.IsEnum)
+                return TypeDescriptor.GetConverter(EnumType).ConvertFrom(context, culture, value);
+            if (text != null)
             {
                 foreach (FieldInfo field in EnumType.GetFields(BindingFlags.Public | BindingFlags.Static))
                 {

@@ -30,20 +30,42 @@ namespace PriteVio
     [TypeConverter(typeof(Options.Core.EnumDescriptionConverter))]
     public enum Bitrate
     {
-        [Description("192 kbit/s")] bits192 = 192
+        [Description("32 kbit/s")] bits32 = 32,
+        [Description("40 kbit/s")] bits40 = 40,
+        [Description("48 kbit/s")] bits48 = 48,
+        [Description("56 kbit/s")] bits56 = 56,
+        [Description("64 kbit/s")] bits64 = 64,
+        [Description("80 kbit/s")] bits80 = 80,
+        [Description("96 kbit/s")] bits96 = 96,
+        [Description("112 kbit/s")] bits112 = 112,
+        [Description("128 kbit/s")] bits128 = 128,
+        [Description("160 kbit/s")] bits160 = 160,
+        [Description("192 kbit/s")] bits192 = 192,
+        [Description("224 kbit/s")] bits224 = 224,
+        [Description("256 kbit/s")] bits256 = 256,
+        [Description("320 kbit/s")] bits320 = 320
     }
 
     /// <summary>In Hz.</summary>
     [TypeConverter(typeof(Options.Core.EnumDescriptionConverter))]
     public enum Samplerate
     {
-        [Description("44100 Hz")] esamples44100 = 44100
+        [Description("8000 Hz")] esamples8000 = 8000,
+        [Description("11025 Hz")] esamples11025 = 11025,
+        [Description("16000 Hz")] esamples16000 = 16000,
+        [Description("22050 Hz")] esamples22050 = 22050,
+        [Description("32000 Hz")] esamples32000 = 32000,
+        [Description("44100 Hz")] esamples44100 = 44100,
+        [Description("48000 Hz")] esamples48000 = 48000
     }
 
     [TypeConverter(typeof(Options.Core.EnumDescriptionConverter))]
     public enum Bits
     {
-        [Description("16 bit")] bits16 = 16
+        [Description("8 bit")] bits8 = 8,
+        [Description("16 bit")] bits16 = 16,
+        [Description("24 bit")] bits24 = 24,
+        [Description("32 bit")] bits32 = 32
     }
 
     [TypeConverter(typeof(Options.Core.EnumDescriptionConverter))]

@@ -14,9 +14,10 @@ namespace PriteVio.Tests
         {
             Assert.Equal(new[] { "AAC", "ACM (WAV)", "APE", "MP2", "MP3", "OGG", "WAV (PCM)", "WMA" }, _recorder.GetFormats());
             Assert.Equal(new[] { "WasapiLoopbackCapture", "WasapiCapture", "LineIn" }, _recorder.GetModes());
-            Assert.Equal(new[] { "192 kbit/s" }, _recorder.GetBitrates());
-            Assert.Equal(new[] { "44100 Hz" }, _recorder.GetSamplerates());
-            Assert.Equal(new[] { "16 bit" }, _recorder.GetBits());
+            Assert.Equal(new[] { "32 kbit/s", "40 kbit/s", "48 kbit/s", "56 kbit/s", "64 kbit/s", "80 kbit/s", "96 kbit/s", "112 kbit/s",
+                "128 kbit/s", "160 kbit/s", "192 kbit/s", "224 kbit/s", "256 kbit/s", "320 kbit/s" }, _recorder.GetBitrates());
+            Assert.Equal(new[] { "8000 Hz", "11025 Hz", "16000 Hz", "22050 Hz", "32000 Hz", "44100 Hz", "48000 Hz" }, _recorder.GetSamplerates());
+            Assert.Equal(new[] { "8 bit", "16 bit", "24 bit", "32 bit" }, _recorder.GetBits());
             Assert.Equal(new[] { "Mono", "Stereo" }, _recorder.GetChannels());
         }
 
@@ -35,6 +36,9 @@ namespace PriteVio.Tests
             TypeConverter format = TypeDescriptor.GetProperties(_recorder)["Format"].Converter;
             Assert.Equal("ACM (WAV)", format.ConvertToString(Format.ACM));
             Assert.Equal(Format.ACM, format.ConvertFromString("ACM (WAV)"));
+            TypeConverter bitrate = TypeDescriptor.GetProperties(_recorder)["BitrateVal"].Converter;
+            Assert.Equal("0", bitrate.ConvertToString(0));
+            Assert.Equal(128, bitrate.ConvertFromString("128"));
 
             using (var devices = new Devices())
             {
