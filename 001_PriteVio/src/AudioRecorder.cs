@@ -686,8 +686,8 @@ namespace PriteVio
         }
 
         /// <summary>
-        /// Pause and UnPause keep the recorder and timer alive and only switch RecordingState,
-        /// which the timer uses to stop counting time.
+        /// Pause and UnPause keep the recorder and timer alive and switch RecordingState, which the
+        /// timer uses to stop counting time; Pause then raises RecordPaused.
         /// </summary>
         public void Pause()
         {
@@ -698,6 +698,7 @@ namespace PriteVio
             {
                 _audiorecoder.Pause(true);
                 this.RecordingState = RecordingState.Paused;
+                RecordPaused?.Invoke(this, EventArgs.Empty);
             }
             catch (Exception)
             {

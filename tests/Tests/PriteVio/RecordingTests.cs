@@ -18,6 +18,7 @@ namespace PriteVio.Tests
             _recorder.RecordProgress += (s, e) => _events.Add("progress " + _recorder.TotalTimeIn);
             _recorder.RecordError += (s, e) => _events.Add("error " + e.String);
             _recorder.RecordDone += (s, e) => _events.Add("done");
+            _recorder.RecordPaused += (s, e) => _events.Add("paused");
         }
 
         private static short[] ReadWav(string file, out WaveFormat format)
@@ -74,6 +75,7 @@ namespace PriteVio.Tests
             WaveFormat format;
             double seconds = ReadWav(_recorder.FileName, out format).Length / 2.0 / format.SampleRate;
             Assert.InRange(seconds, 1.2, 1.9);
+            Assert.Single(_events, "paused");
         }
 
         [Fact]
