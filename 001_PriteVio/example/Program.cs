@@ -17,7 +17,7 @@ namespace AudioRecorderExample
                 return 2;
             }
 
-            var recorder = new AudioRecorder { FileName = Path.GetFullPath(args[0]), MessageArgs = new MessageArgs() };
+            var recorder = new AudioRecorder { FileName = Path.GetFullPath(args[0]) };
             recorder.Format = recorder.GetEnumValue<Format>(args[1]);
             recorder.Mode = recorder.GetEnumValue<Mode>(args[2]);
             recorder.RecordStart += (s, e) => Console.WriteLine("RecordStart");

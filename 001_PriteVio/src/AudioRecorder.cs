@@ -443,8 +443,7 @@ namespace PriteVio
         }
 
         /// <summary>
-        /// Routes every error through the RecordError event; MessageArgs is reused and must be set
-        /// before the first error, or the handler's own failure is reported instead.
+        /// Routes every error through the RecordError event; MessageArgs is reused for each error.
         /// </summary>
         public void RaiseError(Exception ex)
         {
@@ -782,7 +781,7 @@ namespace PriteVio
         /// </summary>
         public bool OpenID3Tags(string multimedia_file)
         {
-            TagLib.File Audio;
+            TagLib.File Audio = null;
             try
             {
                 TagImages.Clear();
@@ -853,21 +852,21 @@ namespace PriteVio
                 #region Rating
 
                 // The rating is taken from the ID3v2 popularimeter frame for RatingUser; passing
-                // true creates the frame when absent, so an unrated file gives 0.
+                // true creates the frame when absent, so an unrated file, or one with no ID3v2 tag
+                // (such as OGG or WMA), gives 0.
                 var id3v2tag = (TagLib.Id3v2.Tag)Audio.GetTag(TagLib.TagTypes.Id3v2);
-                TagLib.Id3v2.PopularimeterFrame popularimeter = TagLib.Id3v2.PopularimeterFrame.Get(id3v2tag, RatingUser, true);
-                TagRating = popularimeter.Rating;
+                TagLib.Id3v2.PopularimeterFrame popularimeter = id3v2tag == null ? null : TagLib.Id3v2.PopularimeterFrame.Get(id3v2tag, RatingUser, true);
+                TagRating = popularimeter == null ? (short)0 : popularimeter.Rating;
 
                 #endregion
             }
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                Audio?.Dispose();
                 return false;
             }
 
-            // Disposal happens only on success; on an exception the method returns without
-            // reaching it.
             Audio.Dispose();
             Audio = null;
 
@@ -918,13 +917,14 @@ namespace PriteVio
                 TagLib.Picture I = new TagLib.Picture();
                 System.Drawing.Image Img = TIM.Image;
                 ImageFormat imgformat = ImageFormat.Jpeg;
-                // Only "image/png" is saved as PNG; every other MIME type is re-encoded as JPEG.
+                // Only "image/png" is saved as PNG; every other MIME type is re-encoded as JPEG,
+                // and the picture is tagged with the type it is saved in.
                 if (TIM.Mine_Type == "image/png")
                     imgformat = ImageFormat.Png;
 
                 I.Type = (TagLib.PictureType)TIM.Type;
                 I.Description = TIM.Description;
-                I.MimeType = TIM.Mine_Type;
+                I.MimeType = TIM.Mine_Type == "image/png" ? TIM.Mine_Type : "image/jpeg";
 
                 MemoryStream ms = new MemoryStream();
                 Img.Save(ms, imgformat);
@@ -1008,7 +1008,9 @@ namespace PriteVio
                     // WasapiCapture lists capture endpoints.
                     var dataFlow = capturemode == Core.CaptureMode.WasapiCapture ? DataFlow.Capture : DataFlow.Render;
                     defaultDevice = enumerator.GetDefaultAudioEndpoint(dataFlow, Role.Console);
+                    enumerator.Dispose();
 
+                    using (defaultDevice)
                     using (var devices = new MMDeviceEnumerator())
                     {
                         using (var deviceCollection = devices.EnumAudioEndpoints(dataFlow, DeviceState.Active))
@@ -1413,7 +1415,7 @@ namespace PriteVio
         public event EventHandler RecordStart;
         public event EventHandler RecordPaused;
         public bool IsRecording { get; set; }
-        public MessageArgs MessageArgs { get; set; }
+        public MessageArgs MessageArgs { get; set; } = new MessageArgs();
         public ProgressArgs ProgressArgs { get; set; }
 
         #endregion

@@ -66,6 +66,7 @@ namespace PriteVio
         public int DeviceIndex { get; set; } = 0;
         public Format Format { get; set; } = Format.MP3;
         private static System.Timers.Timer timer1;
+        private System.Threading.SynchronizationContext _uiContext;
 
         public int SourceSamplerate { get; set; } = 44100;
         public int SourceBits { get; set; } = 16;
@@ -149,8 +150,7 @@ namespace PriteVio
         private void backgroundWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             IEnumerable<WaveInDevice> devices = WaveInDevice.EnumerateDevices();
-            // With no device the worker returns at once. RunWorkerCompleted still raises
-            // RecordDone, while IsRecording stays true.
+            // With no device the worker returns at once, and RunWorkerCompleted raises RecordDone.
             if (!devices.Any())
             {
                 Console.WriteLine("No devices found.");
@@ -221,7 +221,7 @@ namespace PriteVio
                                     {
                                         WORKER_STATE = WORKER_STATE_PROGRESS;
                                         this.ProgressArgs = new ProgressArgs();
-                                        backgroundWorker.ReportProgress(0, this);
+                                        backgroundWorker.ReportProgress(WORKER_STATE_PROGRESS, this);
 
                                         wavwriter.Write(buffer, 0, read);
                                     }
@@ -250,7 +250,7 @@ namespace PriteVio
                                 soundIn.Start();
                             }
                             WORKER_STATE = WORKER_STATE_START;
-                            backgroundWorker.ReportProgress(0, this);
+                            backgroundWorker.ReportProgress(WORKER_STATE_START, this);
 
                             while (_bStop == false)
                             {
@@ -291,7 +291,7 @@ namespace PriteVio
                                     {
                                         WORKER_STATE = WORKER_STATE_PROGRESS;
                                         this.ProgressArgs = new ProgressArgs();
-                                        backgroundWorker.ReportProgress(0, this);
+                                        backgroundWorker.ReportProgress(WORKER_STATE_PROGRESS, this);
 
                                         writer.Write(buffer, 0, read);
                                     }
@@ -316,7 +316,7 @@ namespace PriteVio
                             }
 
                             WORKER_STATE = WORKER_STATE_START;
-                            backgroundWorker.ReportProgress(0, this);
+                            backgroundWorker.ReportProgress(WORKER_STATE_START, this);
                             while (_bStop == false)
                             {
                                 System.Threading.Thread.Sleep(50);
@@ -342,6 +342,8 @@ namespace PriteVio
                         tags.Add(new TagItem("year", ""));
                         AudioConverterLib.AudioEncoder writer = this.GetEncCls();
                         bool bRes = writer.Init(convertedSource.WaveFormat.SampleRate, (short)convertedSource.WaveFormat.BitsPerSample, (short)convertedSource.WaveFormat.Channels, this.FileName, tags);
+                        if (!bRes)
+                            throw new InvalidOperationException("The " + this.Format + " encoder can't write " + this.FileName + ".");
 
                         byte[] buffer = new byte[convertedSource.WaveFormat.BytesPerSecond];
                         soundInSource.DataAvailable += (s, es) =>
@@ -353,7 +355,7 @@ namespace PriteVio
                                 {
                                     WORKER_STATE = WORKER_STATE_PROGRESS;
                                     this.ProgressArgs = new ProgressArgs();
-                                    backgroundWorker.ReportProgress(0, this);
+                                    backgroundWorker.ReportProgress(WORKER_STATE_PROGRESS, this);
 
                                     writer.Encode(buffer, read, ref lread);
                                 }
@@ -377,16 +379,16 @@ namespace PriteVio
                             soundIn.Start();
                         }
                         WORKER_STATE = WORKER_STATE_START;
-                        backgroundWorker.ReportProgress(0, this);
+                        backgroundWorker.ReportProgress(WORKER_STATE_START, this);
                         while (_bStop == false)
                         {
                             System.Threading.Thread.Sleep(50);
                         }
-                        // The encoder is closed while capture is still running and before
-                        // IsRecording turns false.
+                        // Capture stops first, so no callback encodes into the closed encoder,
+                        // and both before IsRecording turns false.
+                        soundIn.Stop();
                         writer.Close();
                         writer = null;
-                        soundIn.Stop();
                         this.IsRecording = false;
                     }
                 }
@@ -403,9 +405,9 @@ namespace PriteVio
         private void backgroundWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             cAudioRecorder _this = (cAudioRecorder)e.UserState;
-            // WORKER_STATE is read when the UI handles the report, not when it was queued, so a
-            // report can be handled under a later state.
-            switch (this.WORKER_STATE)
+            // Each report carries the state it was made in, since WORKER_STATE may have moved on by
+            // the time the UI handles it.
+            switch (e.ProgressPercentage)
             {
                 case WORKER_STATE_START:
                     if (this.RecordStart != null)
@@ -439,8 +441,14 @@ namespace PriteVio
         private void backgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             System.Threading.Thread.Sleep(100);
+            // The worker has ended, whether it finished, failed or found no device.
+            this.IsRecording = false;
             if (e.Error != null)
+            {
+                // A failed worker leaves no recording for the visualization to show.
+                StopVisualization();
                 RecordError?.Invoke(this, this.MessageArgs = new MessageArgs { String = e.Error.Message, Number = e.Error.HResult });
+            }
             RecordDone?.Invoke(this, EventArgs.Empty);
         }
         // Xtra function
@@ -469,7 +477,9 @@ namespace PriteVio
         // Audio Visualization
         private void OnTimedEvent(Object source, ElapsedEventArgs e)
         {
-            GenerateLineSpectrum();
+            // Elapsed runs on a thread-pool thread; the picture box belongs to the thread that started
+            // the recording, so the drawing is posted there, while the worker still takes reports.
+            _uiContext.Post(state => { if (backgroundWorker.IsBusy) GenerateLineSpectrum(); }, null);
         }
 
         private void StopVisualization()
@@ -477,7 +487,7 @@ namespace PriteVio
             // When no visualization was configured, nothing was started, so there is nothing to
             // release.
             if (this.AudioVisualization == null) return;
-            timer1.Stop();
+            timer1?.Stop();
             if (_soundOut != null)
             {
                 _soundOut.Stop();
@@ -538,7 +548,8 @@ namespace PriteVio
                 timer1 = null;
             }
             // A 40 ms interval redraws about 25 times a second. Elapsed fires on a thread-pool
-            // thread.
+            // thread, and OnTimedEvent posts the drawing to this one.
+            _uiContext = AsyncOperationManager.SynchronizationContext;
             timer1 = new System.Timers.Timer(40);
             timer1.Elapsed += new ElapsedEventHandler(OnTimedEvent);
             timer1.AutoReset = true;
@@ -562,7 +573,7 @@ namespace PriteVio
                 // on this.
                 WORKER_STATE = WORKER_STATE_PROGRESS;
                 this.ProgressArgs = new ProgressArgs();
-                backgroundWorker.ReportProgress(0, this);
+                backgroundWorker.ReportProgress(WORKER_STATE_PROGRESS, this);
 
                 this.AudioVisualization.pictureBoxGraph.Image = _newimage;
                 if (_oldimage != null) _oldimage.Dispose();

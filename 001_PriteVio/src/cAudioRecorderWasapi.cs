@@ -29,9 +29,8 @@ namespace PriteVio
       private const int WORKER_STATE_ABORTED = 4;
       private const int WORKER_STATE_ERROR = 5;
       /// <summary>
-      /// The progress handler reads this shared field when it runs on the UI side, not the value it
-      /// held when ReportProgress was called, so a later write can change how an earlier report is
-      /// handled.
+      /// A later write can come before the UI handles an earlier report, so each report also carries
+      /// its state, which the progress handler reads.
       /// </summary>
       private int WORKER_STATE = 0;
 
@@ -166,7 +165,7 @@ namespace PriteVio
             const DataFlow dataFlow = DataFlow.Capture;
             var devices = MMDeviceEnumerator.EnumerateDevices(dataFlow, DeviceState.Active);
             // Returning here still completes the worker, so RecordDone fires even though
-            // RecordStart never did.
+            // RecordStart never did, and IsRecording is cleared.
             if (!devices.Any())
             {
                Console.WriteLine("No devices found.");
@@ -237,7 +236,7 @@ namespace PriteVio
                               {
                                  this.WORKER_STATE = WORKER_STATE_PROGRESS;
                                  ProgressArgs = new ProgressArgs();
-                                 backgroundWorker.ReportProgress(0, this);
+                                 backgroundWorker.ReportProgress(WORKER_STATE_PROGRESS, this);
                                  wavwriter.Write(buffer, 0, read);
                               }
                            }
@@ -262,7 +261,7 @@ namespace PriteVio
                         // Start is reported only after capture has started, or after the noise
                         // wait has ended.
                         this.WORKER_STATE = WORKER_STATE_START;
-                        backgroundWorker.ReportProgress(0, this);
+                        backgroundWorker.ReportProgress(WORKER_STATE_START, this);
                         while (!_bStop)
                         {
                            Thread.Sleep(100);
@@ -305,7 +304,7 @@ namespace PriteVio
                               {
                                  this.WORKER_STATE = WORKER_STATE_PROGRESS;
                                  ProgressArgs = new ProgressArgs();
-                                 backgroundWorker.ReportProgress(0, this);
+                                 backgroundWorker.ReportProgress(WORKER_STATE_PROGRESS, this);
                                  writer.Write(buffer, 0, read);
                               }
                            }
@@ -326,7 +325,7 @@ namespace PriteVio
                         else
                            soundIn.Start();
                         this.WORKER_STATE = WORKER_STATE_START;
-                        backgroundWorker.ReportProgress(0, this);
+                        backgroundWorker.ReportProgress(WORKER_STATE_START, this);
                         while (!_bStop)
                         {
                            Thread.Sleep(50);
@@ -350,6 +349,8 @@ namespace PriteVio
                      lTag.Add(new TagItem("year", ""));
                      AudioEncoder writer = GetEncCls();
                      bool encinit = writer.Init(convertedSource.WaveFormat.SampleRate, (short)convertedSource.WaveFormat.BitsPerSample, (short)convertedSource.WaveFormat.Channels, FileName, lTag);
+                     if (!encinit)
+                        throw new InvalidOperationException("The " + this.Format + " encoder can't write " + FileName + ".");
 
                      byte[] buffer = new byte[convertedSource.WaveFormat.BytesPerSecond];
                      soundInSource.DataAvailable += (s, es) =>
@@ -361,7 +362,7 @@ namespace PriteVio
                            {
                               this.WORKER_STATE = WORKER_STATE_PROGRESS;
                               ProgressArgs = new ProgressArgs();
-                              backgroundWorker.ReportProgress(0, this);
+                              backgroundWorker.ReportProgress(WORKER_STATE_PROGRESS, this);
 
                               // The same lread is passed by reference on every call, so the
                               // encoder sees its value carried over from the previous block.
@@ -386,14 +387,15 @@ namespace PriteVio
                         soundIn.Start();
 
                      this.WORKER_STATE = WORKER_STATE_START;
-                     backgroundWorker.ReportProgress(0, this);
+                     backgroundWorker.ReportProgress(WORKER_STATE_START, this);
                      while (!_bStop)
                      {
                         Thread.Sleep(50);
                      }
+                     // Capture stops first, so no callback encodes into the closed encoder.
+                     soundIn.Stop();
                      writer.Close();
                      writer = null;
-                     soundIn.Stop();
                      IsRecording = false;
 
                   } // OGG,APE,ACM
@@ -413,7 +415,7 @@ namespace PriteVio
       {
          cAudioRecorder cAudio = (cAudioRecorder)e.UserState;
 
-         switch (this.WORKER_STATE)
+         switch (e.ProgressPercentage)
          {
             case WORKER_STATE_START:
                if (this.RecordStart != null)
@@ -443,6 +445,11 @@ namespace PriteVio
       private void backgroundWorker_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
       {
          System.Threading.Thread.Sleep(100);
+         // The worker has ended, whether it finished, failed or found no device.
+         IsRecording = false;
+         // A failed worker leaves no recording for the visualization to show.
+         if (e.Error != null)
+            StopVisualization();
          if (e.Error != null && this.RecordError != null)
             this.RecordError(this, this.MessageArgs = new MessageArgs { String = e.Error.Message, Number = e.Error.HResult });
          if (this.RecordDone != null)
@@ -478,9 +485,12 @@ namespace PriteVio
       /// any earlier timer before creating a new one.
       /// </summary>
       static System.Timers.Timer timer1;
+      private SynchronizationContext _uiContext;
       private void OnTimedEvent(Object source, System.Timers.ElapsedEventArgs e)
       {
-         GenerateLineSpectrum();
+         // Elapsed runs on a thread-pool thread; the picture box belongs to the thread that started
+         // the recording, so the drawing is posted there, while the worker still takes reports.
+         _uiContext.Post(state => { if (backgroundWorker.IsBusy) GenerateLineSpectrum(); }, null);
       }
       /// <summary>
       /// This does nothing when no visualization is attached, matching RunVisualization, which then
@@ -490,7 +500,7 @@ namespace PriteVio
       {
          if (AudioVisualization == null)
             return;
-         timer1.Stop();
+         timer1?.Stop();
          if (_soundOut != null)
          {
             _soundOut.Stop();
@@ -552,7 +562,8 @@ namespace PriteVio
             timer1.Dispose();
             timer1 = null;
          }
-         // A 40 ms interval gives 25 spectrum frames per second.
+         // A 40 ms interval gives 25 spectrum frames per second, drawn on this thread.
+         _uiContext = AsyncOperationManager.SynchronizationContext;
          timer1 = new System.Timers.Timer(40);
          timer1.Elapsed += new System.Timers.ElapsedEventHandler(OnTimedEvent);
          timer1.AutoReset = true;
@@ -568,7 +579,7 @@ namespace PriteVio
          {
             this.WORKER_STATE = WORKER_STATE_PROGRESS;
             ProgressArgs = new ProgressArgs();
-            backgroundWorker.ReportProgress(0, this);
+            backgroundWorker.ReportProgress(WORKER_STATE_PROGRESS, this);
             this.AudioVisualization.pictureBoxGraph.Image = spectrumBitmap;
             if (lasimg != null)
                lasimg.Dispose();

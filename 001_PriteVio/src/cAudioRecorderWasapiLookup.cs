@@ -272,7 +272,8 @@ namespace PriteVio
                 convertedSource = convertedSource_CH;
 
                 // Disposing outSource at the end of the block releases the whole conversion chain
-                // built on soundInSource.
+                // built on soundInSource, and the silence output with it.
+                using (soundOut)
                 using (IWaveSource outSource = convertedSource_CH)
                 {
                     if (this.Format == Format.WAV)
@@ -297,7 +298,7 @@ namespace PriteVio
                                     {
                                         WORKER_STATE = WORKER_STATE_PROGRESS;
                                         this.ProgressArgs = new ProgressArgs();
-                                        backgroundWorker.ReportProgress(0, this);
+                                        backgroundWorker.ReportProgress(WORKER_STATE_PROGRESS, this);
                                         wavwriter.Write(buffer, 0, read);
                                     }
                                 }
@@ -326,7 +327,7 @@ namespace PriteVio
                             // RecordStart is raised through ProgressChanged, so listeners run on
                             // the thread that started the worker, not on this worker thread.
                             WORKER_STATE = WORKER_STATE_START;
-                            backgroundWorker.ReportProgress(0, this);
+                            backgroundWorker.ReportProgress(WORKER_STATE_START, this);
 
                             // Stop only sets _bStop, so recording ends within one poll interval
                             // (100 ms here, 50 ms in the other branches).
@@ -382,7 +383,7 @@ namespace PriteVio
                                     {
                                         WORKER_STATE = WORKER_STATE_PROGRESS;
                                         this.ProgressArgs = new ProgressArgs();
-                                        backgroundWorker.ReportProgress(0, this);
+                                        backgroundWorker.ReportProgress(WORKER_STATE_PROGRESS, this);
                                         writer.Write(buffer, 0, read);
                                     }
                                 }
@@ -405,7 +406,7 @@ namespace PriteVio
                                 capture.Start();
 
                             WORKER_STATE = WORKER_STATE_START;
-                            backgroundWorker.ReportProgress(0, this);
+                            backgroundWorker.ReportProgress(WORKER_STATE_START, this);
 
                             while (!_bStop)
                             {
@@ -436,6 +437,8 @@ namespace PriteVio
                         // The encoder gets rate, bits and channels from the final converted
                         // format, so they always match the bytes passed to Encode.
                         bool ret = writer.Init(convertedSource.WaveFormat.SampleRate, (short)convertedSource.WaveFormat.BitsPerSample, (short)convertedSource.WaveFormat.Channels, FileName, FTagItems);
+                        if (!ret)
+                            throw new InvalidOperationException("The " + this.Format + " encoder can't write " + FileName + ".");
 
                         byte[] buffer = new byte[convertedSource.WaveFormat.BytesPerSecond];
 
@@ -448,7 +451,7 @@ namespace PriteVio
                                 {
                                     WORKER_STATE = WORKER_STATE_PROGRESS;
                                     this.ProgressArgs = new ProgressArgs();
-                                    backgroundWorker.ReportProgress(0, this);
+                                    backgroundWorker.ReportProgress(WORKER_STATE_PROGRESS, this);
                                     // lread is passed by reference and kept across callbacks for
                                     // the whole recording.
                                     writer.Encode(buffer, read, ref lread);
@@ -473,7 +476,7 @@ namespace PriteVio
                             capture.Start();
 
                         WORKER_STATE = WORKER_STATE_START;
-                        backgroundWorker.ReportProgress(0, this);
+                        backgroundWorker.ReportProgress(WORKER_STATE_START, this);
 
                         while (!_bStop)
                         {
@@ -493,15 +496,15 @@ namespace PriteVio
         }
 
         /// <summary>
-        /// UserState is always this recorder, passed by every ReportProgress call. WORKER_STATE is
-        /// read here rather than passed along with the report.
+        /// UserState is always this recorder, passed by every ReportProgress call. The state comes
+        /// with the report, as WORKER_STATE may have moved on before the report is handled.
         /// </summary>
         private void backgroundWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             var typeTargetSender = (cAudioRecorder)e.UserState;
 
             #region WORKER_STATE
-            switch (WORKER_STATE)
+            switch (e.ProgressPercentage)
             {
                 case WORKER_STATE_START:
                     RecordStart?.Invoke(this, EventArgs.Empty);
@@ -534,13 +537,18 @@ namespace PriteVio
         }
 
         /// <summary>
-        /// Waits 100 ms after the worker ends, then raises RecordDone.
+        /// Waits 100 ms after the worker ends, then clears IsRecording and raises RecordDone.
         /// </summary>
         private void backgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             System.Threading.Thread.Sleep(100);
+            IsRecording = false;
             if (e.Error != null)
+            {
+                // A failed worker leaves no recording for the visualization to show.
+                StopVisualization();
                 RecordError?.Invoke(this, this.MessageArgs = new MessageArgs { String = e.Error.Message, Number = e.Error.HResult });
+            }
             RecordDone?.Invoke(this, EventArgs.Empty);
         }
         #endregion worker
@@ -587,9 +595,12 @@ namespace PriteVio
         #region Visualization
 
         private static System.Timers.Timer timer1 = null;
+        private System.Threading.SynchronizationContext _uiContext;
         private void OnTimedEvent(Object source, ElapsedEventArgs e)
         {
-            GenerateLineSpectrum();
+            // Elapsed runs on a thread-pool thread; the picture box belongs to the thread that started
+            // the recording, so the drawing is posted there, while the worker still takes reports.
+            _uiContext.Post(state => { if (backgroundWorker.IsBusy) GenerateLineSpectrum(); }, null);
         }
 
         /// <summary>
@@ -601,7 +612,7 @@ namespace PriteVio
             if (this.AudioVisualization == null)
                 return;
 
-            timer1.Stop();
+            timer1?.Stop();
             if (_soundOut != null)
             {
                 _soundOut.Stop();
@@ -667,7 +678,8 @@ namespace PriteVio
                 timer1 = null;
             }
             // 40 ms gives about 25 spectrum frames per second. Elapsed runs on a thread-pool
-            // thread.
+            // thread, and OnTimedEvent posts the drawing to this one.
+            _uiContext = AsyncOperationManager.SynchronizationContext;
             timer1 = new System.Timers.Timer(40);
             timer1.Elapsed += OnTimedEvent;
             timer1.AutoReset = true;
@@ -689,7 +701,7 @@ namespace PriteVio
             if (img != null) {
                 WORKER_STATE = WORKER_STATE_PROGRESS;
                 this.ProgressArgs = new ProgressArgs();
-                backgroundWorker.ReportProgress(0, this);
+                backgroundWorker.ReportProgress(WORKER_STATE_PROGRESS, this);
                 this.AudioVisualization.pictureBoxGraph.Image = img;
                 // The old image is disposed only after the new one is assigned, so the picture box
                 // never shows a disposed image.

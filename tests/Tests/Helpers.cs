@@ -65,7 +65,7 @@ namespace PriteVio.Tests
 
         protected RecorderTest(string fileName)
         {
-            _recorder = Ui.Invoke(() => new AudioRecorder { MessageArgs = new MessageArgs(), FileName = _devices.File(fileName) });
+            _recorder = Ui.Invoke(() => new AudioRecorder { FileName = _devices.File(fileName) });
         }
 
         public void Dispose() { _devices.Dispose(); }
@@ -75,7 +75,7 @@ namespace PriteVio.Tests
     {
         /// <summary>
         /// Starts the recorder on the UI thread and waits for its RecordDone; each (milliseconds, action)
-        /// step runs on the UI thread.
+        /// step runs on the UI thread, those at 0 right after Start.
         /// </summary>
         public static void Record(AudioRecorder recorder, int timeoutMs, params Tuple<int, Action>[] steps)
         {
@@ -87,12 +87,14 @@ namespace PriteVio.Tests
                 var watch = Stopwatch.StartNew();
                 int next = 0;
                 timer = new System.Windows.Forms.Timer { Interval = 20 };
-                timer.Tick += (s, e) =>
+                EventHandler tick = (s, e) =>
                 {
                     while (next < steps.Length && watch.ElapsedMilliseconds >= steps[next].Item1)
                         steps[next++].Item2();
                 };
+                timer.Tick += tick;
                 recorder.Start();
+                tick(timer, EventArgs.Empty);
                 timer.Start();
             });
             bool finished = done.Wait(timeoutMs);

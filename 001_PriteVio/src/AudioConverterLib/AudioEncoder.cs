@@ -74,7 +74,7 @@ namespace AudioConverterLib
 
     /// <summary>
     /// Plain stand-in: no package served here encodes Monkey's Audio, so this writes no file; Init says
-    /// so and returns false, and the recording runs on.
+    /// so and returns false, which the recorders report through RecordError.
     /// </summary>
     public class EncoderAPE : AudioEncoder
     {

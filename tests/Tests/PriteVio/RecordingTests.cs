@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
 using NAudio.Wave;
 using Xunit;
 using static PriteVio.Tests.Loop;
@@ -100,6 +103,49 @@ namespace PriteVio.Tests
 
             Assert.Contains(_events, e => e.StartsWith("error ") && e.Contains("missing"));
             Assert.Equal("done", _events.Last());
+        }
+
+        [Fact]
+        public void RecordStartAndThePictureWaitForABusyUiThreadInEachMode()
+        {
+            _devices.AddInput("Speakers", Devices.Tone(3, t => true));
+            _recorder.Format = Format.WAV;
+            PictureBox box = _recorder.AudioVisualization.pictureBoxGraph;
+            foreach (Mode mode in Enum.GetValues(typeof(Mode)))
+            {
+                _events.Clear();
+                _recorder.Mode = mode;
+                bool unchanged = false;
+                // The start report waits behind the busy UI thread while capture goes on.
+                Record(_recorder, 10000, At(0, () => { Image before = box.Image; Thread.Sleep(500); unchanged = box.Image == before; }), At(1000, _recorder.Stop));
+
+                Assert.True(unchanged, mode + ": the picture changed off the UI thread");
+                Assert.Equal(new[] { "start", "done" }, _events.Where(e => !e.StartsWith("progress")));
+            }
+        }
+
+        [Fact]
+        public void EachRecorderEndsNotRecordingWithNoDeviceAndWhenItsEncoderFails()
+        {
+            foreach (bool device in new[] { false, true })
+            {
+                if (device)
+                    _devices.AddInput("Speakers", Devices.Tone(1, t => true));
+                foreach (cAudioRecorder recorder in new cAudioRecorder[] { new cAudioRecorderLineIn(), new cAudioRecorderWasapi(), new cAudioRecorderWasapiLookup() })
+                {
+                    var done = new ManualResetEventSlim();
+                    string error = null;
+                    recorder.Format = Format.APE;
+                    recorder.FileName = _devices.File("out.ape");
+                    recorder.RecordError += (s, e) => error = e.String;
+                    recorder.RecordDone += (s, e) => done.Set();
+                    Ui.Invoke(recorder.Start);
+
+                    Assert.True(done.Wait(5000), recorder + ": no RecordDone");
+                    Assert.False(recorder.IsRecording);
+                    Assert.Equal(device ? "The APE encoder can't write " + recorder.FileName + "." : null, error);
+                }
+            }
         }
     }
 }

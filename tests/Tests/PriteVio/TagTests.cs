@@ -15,15 +15,21 @@ namespace PriteVio.Tests
         public TagTests()
         {
             Directory.CreateDirectory(_folder);
-            _mp3 = Path.Combine(_folder, "song.mp3");
+            _mp3 = Song("song.mp3", "-c:a libmp3lame");
+        }
+
+        private string Song(string name, string options)
+        {
+            string file = Path.Combine(_folder, name);
             using (var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg",
-                "-loglevel error -f lavfi -i sine=frequency=440:duration=0.5 -c:a libmp3lame \"" + _mp3 + "\"") { UseShellExecute = false }))
+                "-loglevel error -f lavfi -i sine=frequency=440:duration=0.5 " + options + " \"" + file + "\"") { UseShellExecute = false }))
                 ffmpeg.WaitForExit();
+            return file;
         }
 
         public void Dispose() { Directory.Delete(_folder, true); }
 
-        private static AudioRecorder NewRecorder() { return Ui.Invoke(() => new AudioRecorder { MessageArgs = new MessageArgs() }); }
+        private static AudioRecorder NewRecorder() { return Ui.Invoke(() => new AudioRecorder()); }
 
         [Fact]
         public void TagsRoundTrip()
@@ -62,6 +68,17 @@ namespace PriteVio.Tests
             Assert.Null(reader.TagTitle);
             Assert.Empty(reader.TagArtists);
             Assert.Empty(reader.TagImages);
+            Assert.Equal(0, reader.TagRating);
+        }
+
+        [Fact]
+        public void OpenID3TagsReadsAFileWithNoId3v2Tag()
+        {
+            string ogg = Song("song.ogg", "-c:a libvorbis -metadata title=Ogg");
+            AudioRecorder reader = NewRecorder();
+            reader.TagRating = 255;
+            Assert.True(reader.OpenID3Tags(ogg));
+            Assert.Equal("Ogg", reader.TagTitle);
             Assert.Equal(0, reader.TagRating);
         }
 
