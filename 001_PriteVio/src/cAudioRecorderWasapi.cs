@@ -447,11 +447,13 @@ namespace PriteVio
          System.Threading.Thread.Sleep(100);
          // The worker has ended, whether it finished, failed or found no device.
          IsRecording = false;
-         // A failed worker leaves no recording for the visualization to show.
          if (e.Error != null)
+         {
+            // A failed worker leaves no recording for the visualization to show.
             StopVisualization();
-         if (e.Error != null && this.RecordError != null)
-            this.RecordError(this, this.MessageArgs = new MessageArgs { String = e.Error.Message, Number = e.Error.HResult });
+            if (this.RecordError != null)
+               this.RecordError(this, this.MessageArgs = new MessageArgs { String = e.Error.Message, Number = e.Error.HResult });
+         }
          if (this.RecordDone != null)
             this.RecordDone(this, EventArgs.Empty);
          return;
