@@ -868,7 +868,6 @@ namespace PriteVio
             }
 
             Audio.Dispose();
-            Audio = null;
 
             return true;
         }
@@ -883,11 +882,9 @@ namespace PriteVio
             // Create a media file from the input file.
             TagLib.File Audio = TagLib.File.Create(DestFile);
 
-            string comment = this.TagComment;
-
             Audio.Tag.Title = this.TagTitle;
             Audio.Tag.Album = this.TagAlbum;
-            Audio.Tag.Comment = comment;
+            Audio.Tag.Comment = this.TagComment;
             Audio.Tag.Copyright = this.TagCopyright;
             Audio.Tag.Lyrics = this.TagLyrics;
             Audio.Tag.Track = this.TagTrack;
@@ -915,7 +912,6 @@ namespace PriteVio
             foreach (ImageTag TIM in TagImages)
             {
                 TagLib.Picture I = new TagLib.Picture();
-                System.Drawing.Image Img = TIM.Image;
                 ImageFormat imgformat = ImageFormat.Jpeg;
                 // Only "image/png" is saved as PNG; every other MIME type is re-encoded as JPEG,
                 // and the picture is tagged with the type it is saved in.
@@ -927,7 +923,7 @@ namespace PriteVio
                 I.MimeType = TIM.Mine_Type == "image/png" ? TIM.Mine_Type : "image/jpeg";
 
                 MemoryStream ms = new MemoryStream();
-                Img.Save(ms, imgformat);
+                TIM.Image.Save(ms, imgformat);
                 // The stream is rewound so the whole encoded image is read into the tag.
                 ms.Position = 0;
 
@@ -935,7 +931,6 @@ namespace PriteVio
                 Images[i] = I;
                 ms.Close();
 
-                I = null;
                 i++;
             }
 
@@ -943,7 +938,7 @@ namespace PriteVio
 
             try
             {
-                Audio.Tag.Pictures = Images.ToArray();
+                Audio.Tag.Pictures = Images;
 
                 // Forcing ID3v2.3 makes the saved tag use that version for the whole file, not
                 // just the rating frame.
@@ -999,7 +994,6 @@ namespace PriteVio
                 }
                 else
                 {
-                    ObservableCollection<string> list = new ObservableCollection<string>();
                     MMDevice defaultDevice;
                     Core.CaptureMode capturemode = (mode == Mode.WasapiLoopbackCapture) ? Core.CaptureMode.WasapiLoopbackCapture : Core.CaptureMode.WasapiCapture;
                     var enumerator = new MMDeviceEnumerator();

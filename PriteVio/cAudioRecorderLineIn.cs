@@ -157,13 +157,8 @@ namespace PriteVio
                 return;
             }
 
-            int deviceindex = this.DeviceIndex;
             // ElementAt throws if DeviceIndex is outside the enumerated devices.
-            WaveInDevice device = devices.ElementAt(deviceindex);
-
-            int _rate = SourceSamplerate;
-            int _bits = SourceBits;
-            int _channels = SourceChannels;
+            WaveInDevice device = devices.ElementAt(this.DeviceIndex);
 
             using (var soundIn = new WaveIn())
             {
@@ -180,20 +175,17 @@ namespace PriteVio
                 // default wave conversion.
                 if (this.Format == Format.WAV || this.Format == Format.ACM || this.Format == Format.APE)
                     convertedSource = soundInSource
-                        .ChangeSampleRate(_rate) // sample rate
+                        .ChangeSampleRate(SourceSamplerate) // sample rate
                         .ToSampleSource()
-                        .ToWaveSource(_bits); //bits
+                        .ToWaveSource(SourceBits); //bits
                 else
                     convertedSource = soundInSource
-                        .ChangeSampleRate(_rate) // sample rate
+                        .ChangeSampleRate(SourceSamplerate) // sample rate
                         .ToSampleSource()
                         .ToWaveSource();
                 // A SourceChannels of 1 gives mono. Any other value gives stereo.
-                IWaveSource _monoOrStereo = SourceChannels == 1 ?
+                convertedSource = SourceChannels == 1 ?
                     convertedSource.ToMono() : convertedSource.ToStereo();
-
-                IWaveSource encoderSource = _monoOrStereo;
-                convertedSource = _monoOrStereo;
                 // 1.0.1 END Audio Visualization
                 try
                 // Format
@@ -519,8 +511,7 @@ namespace PriteVio
                 return;
             }
 
-            int deviceindex = this.DeviceIndex;
-            WaveInDevice device = devices.ElementAt(deviceindex);
+            WaveInDevice device = devices.ElementAt(this.DeviceIndex);
 
             // This second WaveIn opens the same device independently of the one used for writing
             // the file.

@@ -172,14 +172,9 @@ namespace PriteVio
                return;
             }
 
-            int indx = DeviceIndex;
-
             // DeviceIndex must be less than the number of active capture devices, in the order
             // this enumeration returns them.
-            var device = devices[indx];
-            int TmpSamplerate = SourceSamplerate;
-            int TmpBits = SourceBits;
-            int TmpChannels = SourceChannels;
+            var device = devices[DeviceIndex];
 
             using (var soundIn = new WasapiCapture(true, AudioClientShareMode.Shared, this.Latency))
             {
@@ -199,25 +194,23 @@ namespace PriteVio
                if ((this.Format == Format.WAV) || (this.Format == Format.ACM) || (this.Format == Format.APE))
                {
                   convertedSource = soundInSource
-                     .ChangeSampleRate(TmpSamplerate) // sample rate
+                     .ChangeSampleRate(SourceSamplerate) // sample rate
                      .ToSampleSource()
-                     .ToWaveSource(TmpBits);
+                     .ToWaveSource(SourceBits);
                }
                else
                {
                   convertedSource = soundInSource
-                     .ChangeSampleRate(TmpSamplerate) // sample rate
+                     .ChangeSampleRate(SourceSamplerate) // sample rate
                      .ToSampleSource()
                      .ToWaveSource();
                }
                // A SourceChannels of 1 gives mono, and any other value gives stereo. For example,
                // 6 also becomes stereo.
-               IWaveSource ffw = SourceChannels == 1 ? convertedSource.ToMono() : convertedSource.ToStereo();
+               convertedSource = SourceChannels == 1 ? convertedSource.ToMono() : convertedSource.ToStereo();
 
-               using (IWaveSource ss = ffw)
+               using (convertedSource)
                {
-                  convertedSource = ss;
-
                   if (this.Format == Format.WAV)
                   {
                      using (WaveWriter wavwriter = new WaveWriter(FileName, convertedSource.WaveFormat))

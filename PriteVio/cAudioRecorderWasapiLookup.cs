@@ -207,14 +207,9 @@ namespace PriteVio
                 return;
             }
 
-            var device_idx = this.DeviceIndex;
             // DeviceIndex must be below the number of active render devices, or the indexer throws
             // on the worker thread.
-            MMDevice device = devices[device_idx];
-
-            int samplerate = SourceSamplerate;
-            int bits = SourceBits;
-            int channels = SourceChannels;
+            MMDevice device = devices[this.DeviceIndex];
 
             // Latency is passed in milliseconds and also used for the silence player, so both
             // streams share the same buffering.
@@ -236,18 +231,17 @@ namespace PriteVio
                 // depth to the encoder.
                 if (this.Format == Format.WAV || this.Format == Format.ACM || this.Format == Format.APE)
                     convertedSource = soundInSource
-                        .ChangeSampleRate(samplerate) // sample rate
+                        .ChangeSampleRate(SourceSamplerate) // sample rate
                         .ToSampleSource()
-                        .ToWaveSource(bits); // bits per sample
+                        .ToWaveSource(SourceBits); // bits per sample
                 else
                     convertedSource = soundInSource
-                        .ChangeSampleRate(samplerate) // sample rate
+                        .ChangeSampleRate(SourceSamplerate) // sample rate
                         .ToSampleSource()
                         .ToWaveSource();             // keep default bits per sample.
 
                 IWaveSource silence = new SilenceGenerator();
 
-                var devices1 = MMDeviceEnumerator.EnumerateDevices(dataFlow, DeviceState.Active);
                 if (!devices.Any())
                 {
                     Console.WriteLine("No devices found for playing silence.");
@@ -256,9 +250,7 @@ namespace PriteVio
                 // Loopback capture delivers no data while the render device is silent. Playing
                 // generated silence on the same device keeps packets flowing, so the file timeline
                 // and the meter keep running between sounds.
-                var defaultTmpDevice = device;
-
-                WasapiOut soundOut = new WasapiOut() { Latency = this.Latency, Device = defaultTmpDevice };
+                WasapiOut soundOut = new WasapiOut() { Latency = this.Latency, Device = device };
                 soundOut.Latency = this.Latency;
                 soundOut.Initialize(silence);
                 soundOut.Play();
@@ -266,15 +258,14 @@ namespace PriteVio
 
                 // Channel conversion comes last, after rate and bit-depth conversion. Every writer
                 // below reads this final source and its WaveFormat.
-                var convertedSource_CH = this.SourceChannels == 1 ?
+                convertedSource = this.SourceChannels == 1 ?
                     convertedSource.ToMono() :
                     convertedSource.ToStereo();
-                convertedSource = convertedSource_CH;
 
-                // Disposing outSource at the end of the block releases the whole conversion chain
-                // built on soundInSource, and the silence output with it.
+                // Disposing convertedSource at the end of the block releases the whole conversion
+                // chain built on soundInSource, and the silence output with it.
                 using (soundOut)
-                using (IWaveSource outSource = convertedSource_CH)
+                using (convertedSource)
                 {
                     if (this.Format == Format.WAV)
                     {
