@@ -909,26 +909,26 @@ namespace PriteVio
             // Convert image to bytes then write it to the tags
             int i = 0;
 
-            foreach (ImageTag TIM in TagImages)
+            foreach (ImageTag imageTag in TagImages)
             {
-                TagLib.Picture I = new TagLib.Picture();
+                TagLib.Picture picture = new TagLib.Picture();
                 ImageFormat imgformat = ImageFormat.Jpeg;
                 // Only "image/png" is saved as PNG; every other MIME type is re-encoded as JPEG,
                 // and the picture is tagged with the type it is saved in.
-                if (TIM.Mine_Type == "image/png")
+                if (imageTag.Mine_Type == "image/png")
                     imgformat = ImageFormat.Png;
 
-                I.Type = (TagLib.PictureType)TIM.Type;
-                I.Description = TIM.Description;
-                I.MimeType = TIM.Mine_Type == "image/png" ? TIM.Mine_Type : "image/jpeg";
+                picture.Type = (TagLib.PictureType)imageTag.Type;
+                picture.Description = imageTag.Description;
+                picture.MimeType = imageTag.Mine_Type == "image/png" ? imageTag.Mine_Type : "image/jpeg";
 
                 MemoryStream ms = new MemoryStream();
-                TIM.Image.Save(ms, imgformat);
+                imageTag.Image.Save(ms, imgformat);
                 // The stream is rewound so the whole encoded image is read into the tag.
                 ms.Position = 0;
 
-                I.Data = TagLib.ByteVector.FromStream(ms);
-                Images[i] = I;
+                picture.Data = TagLib.ByteVector.FromStream(ms);
+                Images[i] = picture;
                 ms.Close();
 
                 i++;
@@ -1304,11 +1304,11 @@ namespace PriteVio
             T val = ((T[])Enum.GetValues(typeof(T)))[0];
             if (!string.IsNullOrEmpty(str))
             {
-                foreach (T enum2 in (T[])Enum.GetValues(typeof(T)))
+                foreach (T member in (T[])Enum.GetValues(typeof(T)))
                 {
-                    if (enum2.ToString().ToUpper().Equals(str.ToUpper()))
+                    if (member.ToString().ToUpper().Equals(str.ToUpper()))
                     {
-                        val = enum2;
+                        val = member;
                         break;
                     }
                 }

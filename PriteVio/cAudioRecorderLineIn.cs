@@ -65,7 +65,7 @@ namespace PriteVio
         public int Bitrate { get; set; } = 192;
         public int DeviceIndex { get; set; } = 0;
         public Format Format { get; set; } = Format.MP3;
-        private static System.Timers.Timer timer1;
+        private static System.Timers.Timer visualizationTimer;
         private System.Threading.SynchronizationContext _uiContext;
 
         public int SourceSamplerate { get; set; } = 44100;
@@ -226,14 +226,14 @@ namespace PriteVio
                             // noise.
                             if (this.StartOnNoise == true)
                             {
-                                bool _isStart = false;
-                                while (_bStop == false && _isStart == false)
+                                bool started = false;
+                                while (_bStop == false && started == false)
                                 {
                                     System.Threading.Thread.Sleep(50);
                                     if (this.MeterIn > this.StartOnNoiseVal)
                                     {
                                         soundIn.Start();
-                                        _isStart = true;
+                                        started = true;
                                     }
                                 }
                             }
@@ -291,14 +291,14 @@ namespace PriteVio
                             };
                             if (this.StartOnNoise == true)
                             {
-                                bool _isStart = false;
-                                while (_bStop == false && _isStart == false)
+                                bool started = false;
+                                while (_bStop == false && started == false)
                                 {
                                     System.Threading.Thread.Sleep(50);
                                     if (this.MeterIn > this.StartOnNoiseVal)
                                     {
                                         soundIn.Start();
-                                        _isStart = true;
+                                        started = true;
                                     }
                                 }
                             }
@@ -355,14 +355,14 @@ namespace PriteVio
                         };
                         if (this.StartOnNoise == true)
                         {
-                            bool _isStart = false;
-                            while (_bStop == false && _isStart == false)
+                            bool started = false;
+                            while (_bStop == false && started == false)
                             {
                                 System.Threading.Thread.Sleep(50);
                                 if(this.MeterIn > this.StartOnNoiseVal)
                                 {
                                     soundIn.Start();
-                                    _isStart = true;
+                                    started = true;
                                 }
                             }
                         }
@@ -396,7 +396,7 @@ namespace PriteVio
 
         private void backgroundWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            cAudioRecorder _this = (cAudioRecorder)e.UserState;
+            cAudioRecorder recorder = (cAudioRecorder)e.UserState;
             // Each report carries the state it was made in, since WORKER_STATE may have moved on by
             // the time the UI handles it.
             switch (e.ProgressPercentage)
@@ -418,14 +418,14 @@ namespace PriteVio
                         this.AudioMeter.Meter = _lineSpectrum.MeterOutAverage;
                     }
                     if (this.RecordProgress != null)
-                        this.RecordProgress(this, _this.ProgressArgs);
+                        this.RecordProgress(this, recorder.ProgressArgs);
                     break;
                 case WORKER_STATE_ERROR:
                     backgroundWorker.CancelAsync();
                     // Listeners read the message from MessageArgs on the recorder passed as
                     // UserState.
                     if (this.RecordError != null)
-                        this.RecordError(this, _this.MessageArgs);
+                        this.RecordError(this, recorder.MessageArgs);
                     break;
             }
 
@@ -479,7 +479,7 @@ namespace PriteVio
             // When no visualization was configured, nothing was started, so there is nothing to
             // release.
             if (this.AudioVisualization == null) return;
-            timer1?.Stop();
+            visualizationTimer?.Stop();
             if (_soundOut != null)
             {
                 _soundOut.Stop();
@@ -531,20 +531,20 @@ namespace PriteVio
                 while ((read = _source.Read(buffer, 0, buffer.Length)) > 0) ;
             };
             _soundIn.Start();
-            // timer1 is static, so every instance shares it, and starting a new visualization
-            // replaces any running timer.
-            if (timer1 != null)
+            // visualizationTimer is static, so every instance shares it, and starting a new
+            // visualization replaces any running timer.
+            if (visualizationTimer != null)
             {
-                timer1.Dispose();
-                timer1 = null;
+                visualizationTimer.Dispose();
+                visualizationTimer = null;
             }
             // A 40 ms interval redraws about 25 times a second. Elapsed fires on a thread-pool
             // thread, and OnTimedEvent posts the drawing to this one.
             _uiContext = AsyncOperationManager.SynchronizationContext;
-            timer1 = new System.Timers.Timer(40);
-            timer1.Elapsed += new ElapsedEventHandler(OnTimedEvent);
-            timer1.AutoReset = true;
-            timer1.Enabled = true;
+            visualizationTimer = new System.Timers.Timer(40);
+            visualizationTimer.Elapsed += new ElapsedEventHandler(OnTimedEvent);
+            visualizationTimer.AutoReset = true;
+            visualizationTimer.Enabled = true;
 
         }
 

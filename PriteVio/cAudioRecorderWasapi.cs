@@ -238,14 +238,14 @@ namespace PriteVio
                         // exists. Stop also ends this wait, and in that case capture never starts.
                         if (this.StartOnNoise)
                         {
-                           bool bNext = false;
-                           while (!_bStop && !bNext)
+                           bool started = false;
+                           while (!_bStop && !started)
                            {
                               Thread.Sleep(50);
                               if (this.MeterIn > this.StartOnNoiseVal)
                               {
                                  soundIn.Start();
-                                 bNext = true;
+                                 started = true;
                               }
                            }
                         }
@@ -304,14 +304,14 @@ namespace PriteVio
                         };
                         if (this.StartOnNoise)
                         {
-                           bool bNext = false;
-                           while (!_bStop && !bNext)
+                           bool started = false;
+                           while (!_bStop && !started)
                            {
                               Thread.Sleep(50);
                               if (this.MeterIn > this.StartOnNoiseVal)
                               {
                                  soundIn.Start();
-                                 bNext = true;
+                                 started = true;
                               }
                            }
                         }
@@ -333,15 +333,15 @@ namespace PriteVio
                   {
                      // non MediaFoundation
                      int lread = 0;
-                     List<TagItem> lTag = new List<TagItem>();
-                     lTag.Add(new TagItem("artist", ""));
-                     lTag.Add(new TagItem("album", ""));
-                     lTag.Add(new TagItem("title", ""));
-                     lTag.Add(new TagItem("genre", ""));
-                     lTag.Add(new TagItem("comment", ""));
-                     lTag.Add(new TagItem("year", ""));
+                     List<TagItem> tags = new List<TagItem>();
+                     tags.Add(new TagItem("artist", ""));
+                     tags.Add(new TagItem("album", ""));
+                     tags.Add(new TagItem("title", ""));
+                     tags.Add(new TagItem("genre", ""));
+                     tags.Add(new TagItem("comment", ""));
+                     tags.Add(new TagItem("year", ""));
                      AudioEncoder writer = GetEncCls();
-                     bool encinit = writer.Init(convertedSource.WaveFormat.SampleRate, (short)convertedSource.WaveFormat.BitsPerSample, (short)convertedSource.WaveFormat.Channels, FileName, lTag);
+                     bool encinit = writer.Init(convertedSource.WaveFormat.SampleRate, (short)convertedSource.WaveFormat.BitsPerSample, (short)convertedSource.WaveFormat.Channels, FileName, tags);
                      if (!encinit)
                         throw new InvalidOperationException("The " + this.Format + " encoder can't write " + FileName + ".");
 
@@ -365,14 +365,14 @@ namespace PriteVio
                      };
                      if (this.StartOnNoise)
                      {
-                        bool bNext = false;
-                        while (!_bStop && !bNext)
+                        bool started = false;
+                        while (!_bStop && !started)
                         {
                            Thread.Sleep(50);
                            if (this.MeterIn > this.StartOnNoiseVal)
                            {
                               soundIn.Start();
-                              bNext = true;
+                              started = true;
                            }
                         }
                      }
@@ -406,7 +406,7 @@ namespace PriteVio
       /// </summary>
       private void backgroundWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
       {
-         cAudioRecorder cAudio = (cAudioRecorder)e.UserState;
+         cAudioRecorder recorder = (cAudioRecorder)e.UserState;
 
          switch (e.ProgressPercentage)
          {
@@ -426,12 +426,12 @@ namespace PriteVio
                   }
                }
                if (this.RecordProgress != null)
-                  this.RecordProgress(this, cAudio.ProgressArgs);
+                  this.RecordProgress(this, recorder.ProgressArgs);
                break;
             case WORKER_STATE_ERROR:
                backgroundWorker.CancelAsync();
                if (this.RecordError != null)
-                  this.RecordError(this, cAudio.MessageArgs);
+                  this.RecordError(this, recorder.MessageArgs);
                break;
          }
       }
@@ -479,7 +479,7 @@ namespace PriteVio
       /// The timer is static, so it is shared by every recorder instance. RunVisualization disposes
       /// any earlier timer before creating a new one.
       /// </summary>
-      static System.Timers.Timer timer1;
+      static System.Timers.Timer visualizationTimer;
       private SynchronizationContext _uiContext;
       private void OnTimedEvent(Object source, System.Timers.ElapsedEventArgs e)
       {
@@ -495,7 +495,7 @@ namespace PriteVio
       {
          if (AudioVisualization == null)
             return;
-         timer1?.Stop();
+         visualizationTimer?.Stop();
          if (_soundOut != null)
          {
             _soundOut.Stop();
@@ -552,23 +552,23 @@ namespace PriteVio
 
          _soundIn.Start();
 
-         if (timer1 != null)
+         if (visualizationTimer != null)
          {
-            timer1.Dispose();
-            timer1 = null;
+            visualizationTimer.Dispose();
+            visualizationTimer = null;
          }
          // A 40 ms interval gives 25 spectrum frames per second, drawn on this thread.
          _uiContext = AsyncOperationManager.SynchronizationContext;
-         timer1 = new System.Timers.Timer(40);
-         timer1.Elapsed += new System.Timers.ElapsedEventHandler(OnTimedEvent);
-         timer1.AutoReset = true;
-         timer1.Enabled = true;
+         visualizationTimer = new System.Timers.Timer(40);
+         visualizationTimer.Elapsed += new System.Timers.ElapsedEventHandler(OnTimedEvent);
+         visualizationTimer.AutoReset = true;
+         visualizationTimer.Enabled = true;
       }
       private void GenerateLineSpectrum()
       {
          // The old image is disposed only after the new one is assigned, so the picture box never
          // holds a disposed bitmap.
-         Image lasimg = this.AudioVisualization.pictureBoxGraph.Image;
+         Image oldImage = this.AudioVisualization.pictureBoxGraph.Image;
          Bitmap spectrumBitmap = _lineSpectrum.CreateSpectrumLine(this.AudioVisualization.pictureBoxGraph.Size, this.AudioVisualization.ColorBase, this.AudioVisualization.ColorMax, this.AudioVisualization.BackColor, this.AudioVisualization.HighQuality);
          if (spectrumBitmap != null)
          {
@@ -576,8 +576,8 @@ namespace PriteVio
             ProgressArgs = new ProgressArgs();
             backgroundWorker.ReportProgress(WORKER_STATE_PROGRESS, this);
             this.AudioVisualization.pictureBoxGraph.Image = spectrumBitmap;
-            if (lasimg != null)
-               lasimg.Dispose();
+            if (oldImage != null)
+               oldImage.Dispose();
          }
       }
       /// <summary>

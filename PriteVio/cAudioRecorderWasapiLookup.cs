@@ -416,18 +416,18 @@ namespace PriteVio
                         this.Format == Format.ACM)
                     {
                         int lread = 0;
-                        List<AudioConverterLib.TagItem> FTagItems = new List<AudioConverterLib.TagItem>();
-                        FTagItems.Add(new AudioConverterLib.TagItem("artist", ""));
-                        FTagItems.Add(new AudioConverterLib.TagItem("album", ""));
-                        FTagItems.Add(new AudioConverterLib.TagItem("title", ""));
-                        FTagItems.Add(new AudioConverterLib.TagItem("genre", ""));
-                        FTagItems.Add(new AudioConverterLib.TagItem("comment", ""));
-                        FTagItems.Add(new AudioConverterLib.TagItem("year", ""));
+                        List<AudioConverterLib.TagItem> tags = new List<AudioConverterLib.TagItem>();
+                        tags.Add(new AudioConverterLib.TagItem("artist", ""));
+                        tags.Add(new AudioConverterLib.TagItem("album", ""));
+                        tags.Add(new AudioConverterLib.TagItem("title", ""));
+                        tags.Add(new AudioConverterLib.TagItem("genre", ""));
+                        tags.Add(new AudioConverterLib.TagItem("comment", ""));
+                        tags.Add(new AudioConverterLib.TagItem("year", ""));
                         AudioConverterLib.AudioEncoder writer = GetEncCls();
 
                         // The encoder gets rate, bits and channels from the final converted
                         // format, so they always match the bytes passed to Encode.
-                        bool ret = writer.Init(convertedSource.WaveFormat.SampleRate, (short)convertedSource.WaveFormat.BitsPerSample, (short)convertedSource.WaveFormat.Channels, FileName, FTagItems);
+                        bool ret = writer.Init(convertedSource.WaveFormat.SampleRate, (short)convertedSource.WaveFormat.BitsPerSample, (short)convertedSource.WaveFormat.Channels, FileName, tags);
                         if (!ret)
                             throw new InvalidOperationException("The " + this.Format + " encoder can't write " + FileName + ".");
 
@@ -492,7 +492,7 @@ namespace PriteVio
         /// </summary>
         private void backgroundWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            var typeTargetSender = (cAudioRecorder)e.UserState;
+            var recorder = (cAudioRecorder)e.UserState;
 
             #region WORKER_STATE
             switch (e.ProgressPercentage)
@@ -515,12 +515,12 @@ namespace PriteVio
                             this.AudioMeter.Meter = _lineSpectrum.MeterOutAverage;
                         }
                     }
-                    RecordProgress?.Invoke(this, typeTargetSender.ProgressArgs);
+                    RecordProgress?.Invoke(this, recorder.ProgressArgs);
                     break;
                 case WORKER_STATE_ERROR:
                     // On error the worker is asked to cancel before listeners get the message.
                     backgroundWorker.CancelAsync();
-                    RecordError?.Invoke(this, typeTargetSender.MessageArgs);
+                    RecordError?.Invoke(this, recorder.MessageArgs);
                     break;
             }
             #endregion WORKER_STATE
@@ -585,7 +585,7 @@ namespace PriteVio
         //Visualization
         #region Visualization
 
-        private static System.Timers.Timer timer1 = null;
+        private static System.Timers.Timer visualizationTimer = null;
         private System.Threading.SynchronizationContext _uiContext;
         private void OnTimedEvent(Object source, ElapsedEventArgs e)
         {
@@ -603,7 +603,7 @@ namespace PriteVio
             if (this.AudioVisualization == null)
                 return;
 
-            timer1?.Stop();
+            visualizationTimer?.Stop();
             if (_soundOut != null)
             {
                 _soundOut.Stop();
@@ -661,27 +661,27 @@ namespace PriteVio
 
             _soundIn.Start();
 
-            // timer1 is static, so all instances share it. Any earlier timer is disposed first, so
-            // only one keeps firing.
-            if (timer1 != null)
+            // visualizationTimer is static, so all instances share it. Any earlier timer is disposed
+            // first, so only one keeps firing.
+            if (visualizationTimer != null)
             {
-                timer1.Dispose();
-                timer1 = null;
+                visualizationTimer.Dispose();
+                visualizationTimer = null;
             }
             // 40 ms gives about 25 spectrum frames per second. Elapsed runs on a thread-pool
             // thread, and OnTimedEvent posts the drawing to this one.
             _uiContext = AsyncOperationManager.SynchronizationContext;
-            timer1 = new System.Timers.Timer(40);
-            timer1.Elapsed += OnTimedEvent;
-            timer1.AutoReset = true;
-            timer1.Enabled = true;
+            visualizationTimer = new System.Timers.Timer(40);
+            visualizationTimer.Elapsed += OnTimedEvent;
+            visualizationTimer.AutoReset = true;
+            visualizationTimer.Enabled = true;
         }
 
         private void GenerateLineSpectrum()
         {
-            var img1 = this.AudioVisualization.pictureBoxGraph.Image;
+            var oldImage = this.AudioVisualization.pictureBoxGraph.Image;
 
-            var img = _lineSpectrum.CreateSpectrumLine(this.AudioVisualization.pictureBoxGraph.Size,
+            var newImage = _lineSpectrum.CreateSpectrumLine(this.AudioVisualization.pictureBoxGraph.Size,
                  this.AudioVisualization.ColorBase,
                  this.AudioVisualization.ColorMax,
                  this.AudioVisualization.BackColor,
@@ -689,14 +689,14 @@ namespace PriteVio
 
             // A null image means no spectrum data yet. The picture and the meter are then left
             // unchanged.
-            if (img != null) {
+            if (newImage != null) {
                 WORKER_STATE = WORKER_STATE_PROGRESS;
                 this.ProgressArgs = new ProgressArgs();
                 backgroundWorker.ReportProgress(WORKER_STATE_PROGRESS, this);
-                this.AudioVisualization.pictureBoxGraph.Image = img;
+                this.AudioVisualization.pictureBoxGraph.Image = newImage;
                 // The old image is disposed only after the new one is assigned, so the picture box
                 // never shows a disposed image.
-                if (img1 != null) img1.Dispose();
+                if (oldImage != null) oldImage.Dispose();
             }
 
         }
